@@ -1,0 +1,33 @@
+using System.IO;
+using Xunit;
+
+namespace RENROVEL.InstallerHelper.Tests
+{
+    public class InstallerHelperTests
+    {
+        [Fact]
+        public void ExecuteRunsAProgramWithItsArguments()
+        {
+            string program = Path.Combine(Machine.Scratch, "Bin/FirmDriveDaemon.exe");
+            Machine.StandIn(program, "daemon");
+            InstallerHelper.Execute(program, "/install");
+            Assert.Contains(program + " /install", File.ReadAllLines(Machine.StandInLog));
+        }
+
+        [Fact]
+        public void SyncExecuteProcessWaitsUntilTheCommandEnds()
+        {
+            string done = Path.Combine(Machine.Scratch, "done");
+            InstallerHelper.SyncExecuteProcess("sh", "-c 'sleep 1; touch " + done + "'");
+            Assert.True(File.Exists(done));
+        }
+
+        [Fact]
+        public void RunCommandOfAMissingProgramReturnsNullAndLogsIt()
+        {
+            string missing = Path.Combine(Machine.Scratch, "no-such-program");
+            Assert.Null(InstallerHelper.RunCommand(missing, "/x"));
+            Assert.Contains(missing + " /x", File.ReadAllText(Machine.HelperLog));
+        }
+    }
+}
