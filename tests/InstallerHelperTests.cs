@@ -23,11 +23,13 @@ namespace RENROVEL.InstallerHelper.Tests
         }
 
         [Fact]
-        public void RunCommandOfAMissingProgramReturnsNullAndLogsIt()
+        public void RunCommandOfAMissingProgramReturnsNullAndAppendsItToTheLog()
         {
             string missing = Path.Combine(Machine.Scratch, "no-such-program");
             Assert.Null(InstallerHelper.RunCommand(missing, "/x"));
-            Assert.Contains(missing + " /x", File.ReadAllText(Machine.HelperLog));
+            string[] log = File.ReadAllLines(Machine.HelperLog);
+            Assert.Equal(Machine.EarlierLogLine, log[0]);
+            Assert.Contains(log, line => line.Contains(missing + " /x"));
         }
     }
 }

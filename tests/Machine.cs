@@ -14,6 +14,7 @@ namespace RENROVEL.InstallerHelper.Tests
         public static readonly string StandInLog = Path.Combine(Scratch, "stand-ins.log");
         public static readonly string Windir = Path.Combine(Scratch, "Windows");
         public static readonly string HelperLog = Path.Combine(Scratch, string.Format("MsiInstallerHelperLog({0:yyyyMMdd}).txt", DateTime.Now));
+        public const string EarlierLogLine = "a line of an earlier run";
         public const string FirmDriveClass = "{557cb8e3-0371-48a1-812b-f19f47ce8d44}";
 
         static Machine()
@@ -21,6 +22,7 @@ namespace RENROVEL.InstallerHelper.Tests
             if (Directory.Exists(Scratch))
                 Directory.Delete(Scratch, true);
             Directory.CreateDirectory(Path.Combine(Windir, "inf"));
+            File.WriteAllText(HelperLog, EarlierLogLine + "\n");
             Environment.SetEnvironmentVariable("TMP", Scratch);
             Environment.SetEnvironmentVariable("windir", Windir);
             Environment.SetEnvironmentVariable("SETUPAPI_DEVICES", Devices);
