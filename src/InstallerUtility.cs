@@ -39,7 +39,7 @@ namespace RENROVEL.InstallerHelper
                 }
                 catch (Exception exp)
                 {
-                    InstallerHelper.WriteExceptionEntry(p.ProcessName + "  " + exp.Message);
+                    InstallerHelper.WriteExceptionEntry(p.Id + "  " + exp.Message);
                 }
             }
         }
