@@ -118,7 +118,7 @@ namespace RENROVEL.InstallerHelper
                 string FirmDriveDaemonFilePath = string.Empty, sBasePathNew = string.Empty, sBasePathOld = string.Empty, sEXEOld = string.Empty;
                 if (Environment.Is64BitOperatingSystem)
                 {
-                    Process.Start("wusa", currentRunningDir + "\\Patch\\x64\\kmdf-1.11-Win-6.1-x64.msu /quiet /norestart").WaitForExit();
+                    Process.Start("wusa", "\"" + currentRunningDir + "\\Patch\\x64\\kmdf-1.11-Win-6.1-x64.msu\" /quiet /norestart").WaitForExit();
                     string sysfolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
                     string sysfolderI386 = Environment.GetFolderPath(Environment.SpecialFolder.SystemX86);
                     try
@@ -190,7 +190,7 @@ namespace RENROVEL.InstallerHelper
                 }
                 else
                 {
-                    Process.Start("wusa", currentRunningDir + "\\Patch\\x86\\kmdf-1.11-Win-6.1-x86.msu /quiet /norestart").WaitForExit();
+                    Process.Start("wusa", "\"" + currentRunningDir + "\\Patch\\x86\\kmdf-1.11-Win-6.1-x86.msu\" /quiet /norestart").WaitForExit();
                     string sysfolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
                     try
                     {
@@ -255,8 +255,9 @@ namespace RENROVEL.InstallerHelper
                         InstallerUtility.MoveFileWithDelayReboot(currentRunningDir + "\\Bin\\x64\\FirmDriveCore_.dll", currentRunningDir + "\\Bin\\x64\\FirmDriveCore.dll");
                         InstallerUtility.MoveFileWithDelayReboot(currentRunningDir + "\\Bin\\x86\\FirmDriveCore_.dll", currentRunningDir + "\\Bin\\x86\\FirmDriveCore.dll");
                     }
-                    catch
+                    catch (Exception e2)
                     {
+                        MessageBox.Show(form, e2.Message);
                     }
                 }
 
@@ -273,12 +274,12 @@ namespace RENROVEL.InstallerHelper
                 if (Environment.Is64BitOperatingSystem)
                 {
                     process.StartInfo.FileName = currentRunningDir + "\\Driver\\x64\\dpinst64.exe";
-                    process.StartInfo.Arguments = " /PATH " + currentRunningDir + "\\Driver\\x64\\" + " /SW /LM";
+                    process.StartInfo.Arguments = " /PATH \"" + currentRunningDir + "\\Driver\\x64\"" + " /SW /LM";
                 }
                 else
                 {
                     process.StartInfo.FileName = currentRunningDir + "\\Driver\\x86\\dpinst.exe";
-                    process.StartInfo.Arguments = " /PATH " + currentRunningDir + "\\Driver\\x86\\" + " /SW /LM";
+                    process.StartInfo.Arguments = " /PATH \"" + currentRunningDir + "\\Driver\\x86\"" + " /SW /LM";
                 }
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.UseShellExecute = true;
@@ -372,23 +373,19 @@ namespace RENROVEL.InstallerHelper
             {
             }
             //复制文件
-            try
-            {
-                foreach (string f in Directory.GetFiles(sourceDir))
-                    File.Copy(f, Path.Combine(targetDir, Path.GetFileName(f)), overWrite);
+            foreach (string f in Directory.GetFiles(sourceDir))
+                File.Copy(f, Path.Combine(targetDir, Path.GetFileName(f)), overWrite);
 
-                //复制子目录   
-                foreach (string d in Directory.GetDirectories(sourceDir))
-                    CopyAll(d, Path.Combine(targetDir, Path.GetFileName(d)), overWrite);
-            }
-            catch { }
+            //复制子目录   
+            foreach (string d in Directory.GetDirectories(sourceDir))
+                CopyAll(d, Path.Combine(targetDir, Path.GetFileName(d)), overWrite);
         }
         private static void AddSecurityControll2File(string filePath)
         {
             FileInfo fInfo = new FileInfo(filePath);
             FileSecurity fSecurty = fInfo.GetAccessControl();
-            fSecurty.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.Modify, AccessControlType.Allow));
-            fSecurty.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.Modify, AccessControlType.Allow));
+            fSecurty.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.Modify, AccessControlType.Allow));
+            fSecurty.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), FileSystemRights.Modify, AccessControlType.Allow));
             fInfo.SetAccessControl(fSecurty);
         }
        
@@ -442,6 +439,8 @@ namespace RENROVEL.InstallerHelper
         public static void SyncExecuteProcess(string command, string arguments, Form f)
         {
             Process p = RunCommand(command, arguments);
+            if (p == null)
+                return;
             InstallerHelper.WaitForExitAndKillWhenNoResponding(p, f);
             p.Close();
         }

@@ -11,7 +11,7 @@ namespace RENROVEL.InstallerHelper.Tests
             string program = Path.Combine(Machine.Scratch, "Bin/FirmDriveDaemon.exe");
             Machine.StandIn(program, "daemon");
             InstallerHelper.Execute(program, "/install");
-            Assert.Contains(program + " /install", File.ReadAllLines(Machine.StandInLog));
+            Assert.Contains(program + "|/install", File.ReadAllLines(Machine.StandInLog));
         }
 
         [Fact]

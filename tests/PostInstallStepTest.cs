@@ -109,12 +109,13 @@ namespace RENROVEL.InstallerHelper.Tests
             }
             Assert.False(Directory.Exists(P("Patch")));
 
+            // The stand-ins log each argument after a |: the paths in the product folder, whose name has a space, come whole.
             string[] calls = File.ReadAllLines(Machine.StandInLog);
-            Assert.Contains(calls, c => c.StartsWith(P("Bin/x64/FirmDriveDaemon.exe") + " /stop"));
-            Assert.Contains(calls, c => c.EndsWith("/wusa " + Product + "Patchx64kmdf-1.11-Win-6.1-x64.msu /quiet /norestart"));
-            Assert.Contains(calls, c => c.StartsWith(P("Driver/x64/dpinst64.exe") + " /PATH " + Product + "Driverx64/SW /LM"));
-            Assert.Contains(calls, c => c.Contains("/REG ADD HKLM") && c.EndsWith("/V HiberbootEnabled /T REG_dWORD /D 0 /F"));
-            Assert.DoesNotContain(calls, c => c.Contains("/shutdown "));
+            Assert.Contains(calls, c => c.StartsWith(P("Bin/x64/FirmDriveDaemon.exe") + "|/stop"));
+            Assert.Contains(calls, c => c.EndsWith("/wusa|" + Product + "\\Patch\\x64\\kmdf-1.11-Win-6.1-x64.msu|/quiet|/norestart"));
+            Assert.Contains(calls, c => c.StartsWith(P("Driver/x64/dpinst64.exe") + "|/PATH|" + Product + "\\Driver\\x64|/SW|/LM"));
+            Assert.Contains(calls, c => c.Contains("/REG|ADD|HKLM") && c.EndsWith("|/V|HiberbootEnabled|/T|REG_dWORD|/D|0|/F"));
+            Assert.DoesNotContain(calls, c => c.Contains("/shutdown|"));
 
             Assert.False(File.Exists(Path.Combine(Machine.Windir, "inf/oem1.inf")) || File.Exists(Path.Combine(Machine.Windir, "inf/oem1.pnf")));
             Assert.True(File.Exists(Path.Combine(Machine.Windir, "inf/oem2.inf")));
