@@ -8,7 +8,7 @@ namespace RENROVEL.InstallerHelper
     /// </summary>
     static class DisableHardware
     {
-        static readonly Guid FirmDriveClassGuid = new Guid("{557cb8e3-0371-48a1-812b-f19f47ce8d44}");
+        public static readonly Guid FirmDriveClassGuid = new Guid("{557cb8e3-0371-48a1-812b-f19f47ce8d44}");
 
         /// <summary>
         /// The DevInst of each device that DisableDevice disabled.

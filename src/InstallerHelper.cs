@@ -317,7 +317,7 @@ namespace RENROVEL.InstallerHelper
                 Thread.Sleep(1500);
                 try
                 {
-                    DeviceEnabler.EnableAllDisabledDevices(new Guid("{557cb8e3-0371-48a1-812b-f19f47ce8d44}"));
+                    DeviceEnabler.EnableAllDisabledDevices(DisableHardware.FirmDriveClassGuid);
                 }
                 catch { }
                 if (DialogResult.Yes == MessageBox.Show(form, "The installation has been successfully completed. We suggest to reboot now.\r\nClick \"Yes\" to reboot now, and \"No\" for later.", "Installation is completed", MessageBoxButtons.YesNo, MessageBoxIcon.Information))
@@ -349,7 +349,7 @@ namespace RENROVEL.InstallerHelper
                 Thread.Sleep(1500);
                 try
                 {
-                    DeviceEnabler.EnableAllDisabledDevices(new Guid("{557cb8e3-0371-48a1-812b-f19f47ce8d44}"));
+                    DeviceEnabler.EnableAllDisabledDevices(DisableHardware.FirmDriveClassGuid);
                 }
                 catch { }
             }
