@@ -63,10 +63,9 @@ namespace RENROVEL.InstallerHelper
             form.TipText = "Installer is doing post-processing...";
             form.Show();
             form.Location = new Point(form.Location.X + 20, (int)(form.Location.Y * 1.4));
-            string currentRunningDir = (new DirectoryInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location))).Parent.FullName;
+            string currentRunningDir = new DirectoryInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)).Parent.FullName;
 
-            string beldeviaName = "BELDEVIA";
-            Process[] previousProgress = InstallerUtility.GetProcessesByName(beldeviaName);
+            Process[] previousProgress = InstallerUtility.GetProcessesByName("BELDEVIA");
             if (previousProgress!= null&&previousProgress.Length > 0)
             {
                 if (DialogResult.Yes == MessageBox.Show(form, "BELDEVIA is currently running, that may cause installation failure of FirmDriveRuntime. Close BELDEVIA now?", "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Warning))
@@ -155,7 +154,7 @@ namespace RENROVEL.InstallerHelper
                             Execute(FirmDriveDaemonFilePath, "/stop");
                             Thread.Sleep(3000);
                             File.Delete(FirmDriveDaemonFilePath);
-                            if(File.Exists( (currentRunningDir + "\\Bin\\x86\\FirmDriveDaemon.exe")))
+                            if(File.Exists(currentRunningDir + "\\Bin\\x86\\FirmDriveDaemon.exe"))
                                 File.Delete(currentRunningDir + "\\Bin\\x86\\FirmDriveDaemon.exe");
                         }
                         if (File.Exists(sBasePathNew))
@@ -227,7 +226,7 @@ namespace RENROVEL.InstallerHelper
                             Execute(FirmDriveDaemonFilePath, "/stop");
                             Thread.Sleep(3000);
                             File.Delete(FirmDriveDaemonFilePath);
-                            if (File.Exists((currentRunningDir + "\\Bin\\x64\\FirmDriveDaemon.exe")))
+                            if (File.Exists(currentRunningDir + "\\Bin\\x64\\FirmDriveDaemon.exe"))
                                 File.Delete(currentRunningDir + "\\Bin\\x64\\FirmDriveDaemon.exe");
                         }
                         if (File.Exists(sBasePathNew))
