@@ -65,11 +65,11 @@ namespace RENROVEL.InstallerHelper
             form.Location = new Point(form.Location.X + 20, (int)(form.Location.Y * 1.4));
             string currentRunningDir = new DirectoryInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)).Parent.FullName;
 
-            Process[] previousProgress = InstallerUtility.GetProcessesByName("BELDEVIA");
-            if (previousProgress!= null&&previousProgress.Length > 0)
+            Process[] previousProcesses = InstallerUtility.GetProcessesByName("BELDEVIA");
+            if (previousProcesses!= null&&previousProcesses.Length > 0)
             {
                 if (DialogResult.Yes == MessageBox.Show(form, "BELDEVIA is currently running, that may cause installation failure of FirmDriveRuntime. Close BELDEVIA now?", "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Warning))
-                   InstallerUtility.KillProcesses(previousProgress);
+                   InstallerUtility.KillProcesses(previousProcesses);
             }
       
 
@@ -288,20 +288,20 @@ namespace RENROVEL.InstallerHelper
 
                 Process.Start("REG", " ADD \"HKLM\\SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Power\" /V HiberbootEnabled /T REG_dWORD /D 0 /F").WaitForExit();
 
-                string db = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\FirmDrive\\FDM";
-                if (!Directory.Exists(db))
-                    Directory.CreateDirectory(db);
-                if (Directory.Exists(db))
+                string fdmFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\FirmDrive\\FDM";
+                if (!Directory.Exists(fdmFolder))
+                    Directory.CreateDirectory(fdmFolder);
+                if (Directory.Exists(fdmFolder))
                 {
-                    DirectorySecurity dirSecuriy = Directory.GetAccessControl(db);
+                    DirectorySecurity dirSecurity = Directory.GetAccessControl(fdmFolder);
                     SecurityIdentifier everyoneID = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-                    dirSecuriy.AddAccessRule(new FileSystemAccessRule(everyoneID, FileSystemRights.Modify, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
-                    Directory.SetAccessControl(db, dirSecuriy);
+                    dirSecurity.AddAccessRule(new FileSystemAccessRule(everyoneID, FileSystemRights.Modify, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+                    Directory.SetAccessControl(fdmFolder, dirSecurity);
                 }
-                string db1 = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\FirmDrive\\FDM\\FDM.db";
-                if (File.Exists(db1))
+                string fdmDatabase = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\FirmDrive\\FDM\\FDM.db";
+                if (File.Exists(fdmDatabase))
                 {
-                    AddSecurityControll2File(db1);
+                    AddSecurityControll2File(fdmDatabase);
                 }
                 Execute(FirmDriveDaemonFilePath, "/install");
                 Thread.Sleep(200);
@@ -382,10 +382,10 @@ namespace RENROVEL.InstallerHelper
         private static void AddSecurityControll2File(string filePath)
         {
             FileInfo fInfo = new FileInfo(filePath);
-            FileSecurity fSecurty = fInfo.GetAccessControl();
-            fSecurty.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.Modify, AccessControlType.Allow));
-            fSecurty.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), FileSystemRights.Modify, AccessControlType.Allow));
-            fInfo.SetAccessControl(fSecurty);
+            FileSecurity fSecurity = fInfo.GetAccessControl();
+            fSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.Modify, AccessControlType.Allow));
+            fSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), FileSystemRights.Modify, AccessControlType.Allow));
+            fInfo.SetAccessControl(fSecurity);
         }
        
         public static Process RunCommand(string command)
